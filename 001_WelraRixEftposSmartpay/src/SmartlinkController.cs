@@ -516,7 +516,7 @@ namespace WelraRix.Eftpos.Smartpay
             {
                 LogAdd(ex);
                 _EftposAction.Message = ex.Message;
-                CloseSession();
+                EndSession(true);
             }
             return false;
         }
@@ -808,7 +808,7 @@ namespace WelraRix.Eftpos.Smartpay
             {
                 LogAdd("Disposing - ServerAgent.Finalise", false);
                 // The session is closed before the agent is finalised.
-                CloseSession();
+                EndSession(true);
                 try
                 {
                     ServerAgent.Finalise();
