@@ -354,9 +354,12 @@ namespace WelraRix.Eftpos.EftposNZ
                 _EftposAction.EftposStatus = EftposAction.eStatus.Incomplete;
             }
             SaveTransaction();
-            // The recovery form stays open. It is updated with the outcome, but this handler does
-            // not close it.
-            _RecoverTransactionForm.UpdateDisplay(_EftposAction);
+            // A CheckTransaction action's dialog is closed here. The recovery form stays open: it
+            // is updated with the outcome, but this handler does not close it.
+            if (_EftposAction.ActionToDo == EftposAction.eAction.CheckTransaction)
+                _SimpleActionForm.DialogResult = DialogResult.OK;
+            else
+                _RecoverTransactionForm.UpdateDisplay(_EftposAction);
         }
 
         private delegate void EftposInProgress(object sender, _DENZEFTEvents_InProgressEvent e);
