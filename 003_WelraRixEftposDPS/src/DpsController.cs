@@ -102,6 +102,7 @@ namespace WelraRix.Eftpos.DPS
                     EFTPOSCtrlForm.DpsOcx.DoMaint();
                     _EftposAction.EftposStatus = EftposAction.eStatus.OK;
                     break;
+                case EftposAction.eAction.Initialise:
                 case EftposAction.eAction.Logon:
                 case EftposAction.eAction.LogoffLogon:
                 case EftposAction.eAction.LogoffLogonWithSettlement:
@@ -336,9 +337,12 @@ namespace WelraRix.Eftpos.DPS
             }
 
             SaveTransaction();
-            // Expects the recovery dialog to be open. RecoverTransaction sets
-            // _RecoverTransactionForm only while that dialog is shown.
-            _RecoverTransactionForm.UpdateDisplay(_EftposAction);
+            // A GetLastTransaction action's dialog is closed here. Otherwise this is recovery, and
+            // RecoverTransaction sets _RecoverTransactionForm only while that dialog is shown.
+            if (_EftposAction.ActionToDo == EftposAction.eAction.GetLastTransaction)
+                _SimpleActionForm.DialogResult = DialogResult.OK;
+            else
+                _RecoverTransactionForm.UpdateDisplay(_EftposAction);
         }
 
         private void DpsOcx_StatusChangedEvent(object sender, EventArgs e)
