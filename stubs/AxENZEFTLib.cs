@@ -62,9 +62,7 @@ namespace AxENZEFTLib
         {
             Request("DoTransaction", true, () =>
             {
-                Success = true;
-                LastTxnSuccess = StandIn.Approves;
-                ResponseText = StandIn.Response;
+                Answer();
                 CardType = StandIn.CardType;
                 Stan++;
                 Receipt = string.Join(Environment.NewLine, StandIn.ReceiptLines(TxnType == "R" ? "REFUND" : "PURCHASE", AmtPurchase, AmtCash));
