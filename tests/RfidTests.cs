@@ -109,17 +109,21 @@ namespace WelraRix.Tests
             Assert.StartsWith("The RFID reader has not been initialised correctly.", error);
         }
 
-        [Fact]
-        public void Band_is_written_as_short_keyed_json_and_read_back()
+        [Theory]
+        [InlineData("Ann")]
+        [InlineData("M\u0101rama")]
+        public void Band_is_written_as_short_keyed_json_and_read_back(string firstName)
         {
             var band = BehindTheLicence(new TagInformation())[0];
-            var found = Listen(Guest(), Mode.WriteAndReadTag);
+            var guest = Guest();
+            guest.FirstName = firstName;
+            var found = Listen(guest, Mode.WriteAndReadTag);
             Assert.True(found.DataOK);
-            Assert.Equal(Guest().HumanReadableFormat, found.DataOnTag.HumanReadableFormat);
+            Assert.Equal(guest.HumanReadableFormat, found.DataOnTag.HumanReadableFormat);
             using (var ndef = NdefTechnology.Connect(_Reader, band))
             {
-                var json = Encoding.ASCII.GetString(ndef.GetNdefMessage().NdefRecords[0].Payload);
-                Assert.StartsWith("{\"D\":42,\"E\":\"Ann\",\"F\":\"Lee\"", json);
+                var json = Encoding.UTF8.GetString(ndef.GetNdefMessage().NdefRecords[0].Payload);
+                Assert.StartsWith("{\"D\":42,\"E\":\"" + firstName + "\",\"F\":\"Lee\"", json);
             }
         }
 
@@ -132,6 +136,10 @@ namespace WelraRix.Tests
             var found = Listen(new RFIDCheckinObj(), Mode.ReadTagOnly);
             Assert.True(found.DataOK);
             Assert.Equal(Guest().HumanReadableFormat, found.DataOnTag.HumanReadableFormat);
+            string error;
+            Assert.True(found.DataOnTag.AddBooking(7, "AB777-1", DateTime.Now, out error));
+            Assert.False(found.DataOnTag.AddBooking(8, "CD1-1", DateTime.Now, out error));
+            Assert.Equal("Only bookings that start with the checkin code 'AB' can be added to this band.", error);
         }
 
         [Fact]

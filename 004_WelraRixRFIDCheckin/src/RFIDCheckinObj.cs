@@ -76,11 +76,13 @@ namespace WelraRix.RFIDCheckin
             var productGroupType = checkInCode._Left(2);
 
             // Rejects if any stored booking differs from the new group. For example, a band with
-            // "AB..." bookings refuses a "CD..." code but accepts "AB...".
-            if(this.BookingDetails.Where(p=>p.ProductGroupType != productGroupType).Any())
+            // "AB..." bookings refuses a "CD..." code but accepts "AB...". The group is taken from
+            // each stored check-in code, since a booking read back from the band has no
+            // ProductGroupType.
+            if(this.BookingDetails.Where(p=>p.CheckinCode._Left(2) != productGroupType).Any())
             {
                 addError = string.Format("Only bookings that start with the checkin code '{0}' can be added to this band.",
-                    this.BookingDetails.First().ProductGroupType);
+                    this.BookingDetails.First().CheckinCode._Left(2));
                 return false;
             }
 

@@ -177,9 +177,9 @@ namespace WelraRix.RFIDCheckin
                         //value is in the first record
                         var record = ((NdefMimeRecord)message.NdefRecords[0]);
                         var payload = record.Payload;
-                        // ASCII matches the encoding WriteData uses; any non-ASCII characters in
-                        // names would already have become '?' when written.
-                        tagData = Encoding.ASCII.GetString(payload);
+                        // UTF-8 matches the encoding WriteData uses, so names keep any non-ASCII
+                        // characters.
+                        tagData = Encoding.UTF8.GetString(payload);
                     }
                     else
                     {
@@ -427,9 +427,11 @@ namespace WelraRix.RFIDCheckin
             var thisObj = Newtonsoft.Json.JsonConvert
                 .DeserializeObject<RFIDCheckinObj>(readData, settings);
 
+            // Damaged JSON gives no object, so a partly read check-in is never taken as the band's.
             if(jsonErrors.Any())
             {
                 error = string.Join(Environment.NewLine, jsonErrors);
+                thisObj = null;
             }
 
             // Overrides any parse error so an empty band gets a clear message. Empty input
@@ -511,7 +513,7 @@ namespace WelraRix.RFIDCheckin
                         if (ndefTag.CanFormat && tag.Formatted == false)
                             ndefTag.Format();
 
-                        var tagBytes = Encoding.ASCII.GetBytes(tagJsonData);
+                        var tagBytes = Encoding.UTF8.GetBytes(tagJsonData);
                         var record = new NdefMimeRecord("application/json", tagBytes);
                         // The whole message is replaced with a single JSON record, so any earlier
                         // records on the tag are lost.
