@@ -9,7 +9,6 @@ using Stubs;
 
 namespace AxDPSEFTXLib
 {
-#pragma warning disable 67 // events of the real control that this stand-in never raises
     public class AxDpsEftX : TerminalControl
     {
         public event EventHandler AuthorizeEvent;
@@ -20,7 +19,6 @@ namespace AxDPSEFTXLib
         public event EventHandler LogonDoneEvent;
         public event EventHandler StatusChangedEvent;
         public event EventHandler OnlineEvent;
-#pragma warning restore 67
 
         public AxDpsEftX()
         {
@@ -61,6 +59,11 @@ namespace AxDPSEFTXLib
         public void DoLogon()
         {
             DpsRequest("DoLogon", false, () => { Success = StandIn.Approves; ResponseText = StandIn.Response; }, () => Fire(LogonDoneEvent));
+        }
+
+        public void DoSettlement()
+        {
+            DpsRequest("DoSettlement", false, () => { Success = StandIn.Approves; ResponseText = StandIn.Response; }, () => Fire(SettlementDoneEvent));
         }
 
         public void DoGetLastTransaction()

@@ -159,14 +159,15 @@ namespace WelraRix.Tests
         }
 
         [Theory]
-        [InlineData(eAction.LogoffLogon)]
-        [InlineData(eAction.LogoffLogonWithSettlement)]
-        public void Logoff_actions_end_in_the_code_s_own_exception(eAction toDo)
+        [InlineData(eAction.LogoffLogon, "DpsOcx_LogonDoneEvent")]
+        [InlineData(eAction.LogoffLogonWithSettlement, "DpsOcx_SettlementDoneEvent")]
+        public void Logoff_actions_run_on_the_terminal(eAction toDo, string answeredBy)
         {
             using (var controller = Controller())
             {
-                Assert.Equal("Unknown transaction type: " + toDo, Assert.Throws<Exception>(() => Run(controller, toDo)).Message);
-                Assert.DoesNotContain(Application.OpenForms.Cast<Form>(), form => form.Visible);
+                Assert.Equal(eStatus.OK, Run(controller, toDo).EftposStatus);
+                Assert.Contains(answeredBy, Log);
+                Assert.Empty(Boxes);
             }
         }
     }

@@ -199,8 +199,8 @@ namespace WelraRix.Eftpos.DPS
         }
 
         /// <summary>
-        /// Initialise completes at once and closes the dialog itself. Logon and receipt fetches
-        /// close it from their event handlers.
+        /// Initialise completes at once and closes the dialog itself. Logon, settlement and receipt
+        /// fetches close it from their event handlers.
         /// </summary>
         public override void ExecuteSimpleAction()
         {
@@ -214,7 +214,11 @@ namespace WelraRix.Eftpos.DPS
                     _SimpleActionForm.DialogResult = DialogResult.OK;
                     break;
                 case EftposAction.eAction.Logon:
+                case EftposAction.eAction.LogoffLogon:
                     EFTPOSCtrlForm.DpsOcx.DoLogon();
+                    break;
+                case EftposAction.eAction.LogoffLogonWithSettlement:
+                    EFTPOSCtrlForm.DpsOcx.DoSettlement();
                     break;
                 case EftposAction.eAction.GetLastTransaction:
                     EFTPOSCtrlForm.DpsOcx.DoGetLastTransaction();
