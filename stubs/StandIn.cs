@@ -88,7 +88,7 @@ namespace Stubs
         public void EndInit()
         {
             if (Environment.GetEnvironmentVariable("EFTPOS_STANDIN_INSTALLED") == "no")
-                throw new COMException("Class not registered (Exception from HRESULT: 0x80040154 (REGDB_E_CLASSNOTREG))");
+                throw new COMException("Class not registered (Exception from HRESULT: 0x80040154 (REGDB_E_CLASSNOTREG))", unchecked((int)0x80040154));
             _Created = true;
         }
 

@@ -35,9 +35,10 @@ namespace WelraRix.Eftpos.EftposNZ
       // if one of the EFTPOS Ocxs have not been registered, let the user know.
       catch (Exception ex)
         {
-          // Only a failure whose message starts with this text is treated as the provider's OCX
-          // being missing; every other failure goes on to the caller.
-          if(ex.Message.StartsWith("Class not registered"))
+          // Only a failure with the "Class not registered" code (REGDB_E_CLASSNOTREG), whatever the
+          // language of its message, is treated as the provider's OCX being missing; every other
+          // failure goes on to the caller.
+          if(ex.HResult == unchecked((int)0x80040154))
             {
               MessageBox.Show("Software for the EFTPOS provider you selected is not installed on this system.  Please install the appropriate software before selecting this EFTPOS provider.  Resetting EFTPOS to manual.","Error",MessageBoxButtons.OK);
               // The form is still constructed after this, so callers must check this flag before

@@ -31,9 +31,9 @@ namespace WelraRix.Eftpos.DPS
             }
             catch (Exception ex)
             {
-                // Detection depends on the exception message text, so the check matches only that
-                // message prefix.
-                if (ex.Message.StartsWith("Class not registered"))
+                // Detection depends on the "Class not registered" code (REGDB_E_CLASSNOTREG), not on
+                // the message text, which is in the system's language.
+                if (ex.HResult == unchecked((int)0x80040154))
                 {
                     MessageBox.Show("Software for the EFTPOS provider you selected is not installed on this system.  Please install the appropriate software before selecting this EFTPOS provider.  Resetting EFTPOS to manual.", "Error", MessageBoxButtons.OK);
                     LoadSuccessful = false;
