@@ -347,7 +347,7 @@ namespace WelraRix.Eftpos.EftposNZ
             else
             {
                 // if last transaction was not ok but the transaction ref matches the one we sent then it probably means we have got the response to the last transaction
-                if (EFTPOSCtrlForm.EFTPOSCtrl.TxnRef.Trim() == _EftposAction.ProviderTxnRef)
+                if (EFTPOSCtrlForm.EFTPOSCtrl.TxnRef.Trim() == _EftposAction.IbisTxnRef)
                 {
                     EFTPOSCtrlForm.EFTPOSCtrl.DoGetLastReceipt();
                 }
