@@ -3,6 +3,7 @@
 // per EFTPOS_STANDIN_ANSWER (see StandIn.cs). DoMaint, the terminal's own maintenance screen, is a
 // plain window here.
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Windows.Forms;
 using Stubs;
@@ -50,7 +51,7 @@ namespace AxDPSEFTXLib
                 ResponseText = StandIn.Response;
                 CardType = StandIn.CardType;
                 Stan++;
-                var lines = StandIn.ReceiptLines(TxnType.ToUpperInvariant(), decimal.Parse(Amount), decimal.Parse(AmountCashOut));
+                var lines = StandIn.ReceiptLines(TxnType.ToUpperInvariant(), decimal.Parse(Amount, CultureInfo.InvariantCulture), decimal.Parse(AmountCashOut, CultureInfo.InvariantCulture));
                 Receipt = string.Concat(lines.Select(line => line.PadRight(ReceiptWidth)));
                 KeepAsLast("TxnType", "Amount", "AmountCashOut", "TxnRef", "Authorized", "ResponseText", "CardType", "Stan", "Receipt");
             }, () => Fire(OutputReceiptEvent), () => Fire(AuthorizeEvent));

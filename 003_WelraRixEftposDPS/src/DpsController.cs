@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Windows.Forms;
 using System.Text.RegularExpressions;
 using System.Reflection;
@@ -179,10 +180,11 @@ namespace WelraRix.Eftpos.DPS
                     throw new Exception("Invalid transaction type: " + _EftposAction.ActionToDo);
             }
 
-            // Always two decimals, e.g. 12.5 becomes "12.50". Formatting uses the current culture,
-            // as does Convert.ToDecimal when the value is read back.
-            EFTPOSCtrlForm.DpsOcx.Amount = amount.ToString("0.00");
-            EFTPOSCtrlForm.DpsOcx.AmountCashOut = _EftposAction.AmountCashout.ToString("0.00");
+            // Always two decimals, e.g. 12.5 becomes "12.50". Formatting uses the invariant culture,
+            // as does Convert.ToDecimal when the value is read back, so the terminal always gets a
+            // decimal point.
+            EFTPOSCtrlForm.DpsOcx.Amount = amount.ToString("0.00", CultureInfo.InvariantCulture);
+            EFTPOSCtrlForm.DpsOcx.AmountCashOut = _EftposAction.AmountCashout.ToString("0.00", CultureInfo.InvariantCulture);
             EFTPOSCtrlForm.DpsOcx.TxnRef = _EftposAction.IbisTxnRef;
 
             var info = string.Format("DoPurchaseRefund  TxnType:{0}  AmtPurchase:{1}  AmtCash:{2}  TxnRef:{3}", EFTPOSCtrlForm.DpsOcx.TxnType, EFTPOSCtrlForm.DpsOcx.Amount, EFTPOSCtrlForm.DpsOcx.AmountCashOut, EFTPOSCtrlForm.DpsOcx.TxnRef);
@@ -258,12 +260,12 @@ namespace WelraRix.Eftpos.DPS
                 {
                     if (EFTPOSCtrlForm.DpsOcx.TxnType == TxnType_Refund)
                     {
-                        _EftposAction.AmountPayment = -Convert.ToDecimal(EFTPOSCtrlForm.DpsOcx.Amount);
+                        _EftposAction.AmountPayment = -Convert.ToDecimal(EFTPOSCtrlForm.DpsOcx.Amount, CultureInfo.InvariantCulture);
                     }
                     else
                     {
-                        _EftposAction.AmountPayment = Convert.ToDecimal(EFTPOSCtrlForm.DpsOcx.Amount);
-                        _EftposAction.AmountCashout = Convert.ToDecimal(EFTPOSCtrlForm.DpsOcx.AmountCashOut);
+                        _EftposAction.AmountPayment = Convert.ToDecimal(EFTPOSCtrlForm.DpsOcx.Amount, CultureInfo.InvariantCulture);
+                        _EftposAction.AmountCashout = Convert.ToDecimal(EFTPOSCtrlForm.DpsOcx.AmountCashOut, CultureInfo.InvariantCulture);
                     }
                     LogAdd(
                         string.Format("DpsOcx_AuthorizeEvent Successful: CardType:{0} TxnRef:{1} Amount:{2} AmountCashout:{3} Stan:{4}",
