@@ -312,26 +312,26 @@ namespace WelraRix.Eftpos.Smartpay
         public SmartlinkReturnData(ExecuteFunctionResult result)
         {
             // ALWAYS return this
-            _resultValue = result.ReturnValues["Result"];
+            _resultValue = result.ReturnValues[SmartlinkFunctionKeys.Result];
 
             // TransactionResult gives the finer outcome of a transaction, while Result only says
             // whether the request itself was handled. IsResultOK reads Result alone, so a declined
             // sale can still report OK here.
-            _transactionResult = result.ReturnValues["TransactionResult"];
+            _transactionResult = result.ReturnValues[SmartlinkFunctionKeys.TransactionResult];
 
-            _additionalResultText = result.ReturnValues["AdditionalResultText"];
+            _additionalResultText = result.ReturnValues[SmartlinkFunctionKeys.AdditionalResultText];
 
-            _function = result.ReturnValues["Function"];
-            _acquirerRef = result.ReturnValues["AcquirerRef"];
-            _cardType = result.ReturnValues["CustomerCard.Type"];
-            _receiptText = result.ReturnValues["ReceiptData"];
+            _function = result.ReturnValues[SmartlinkFunctionKeys.Function];
+            _acquirerRef = result.ReturnValues[SmartlinkFunctionKeys.AcquirerRef];
+            _cardType = result.ReturnValues[SmartlinkFunctionKeys.CustomerCardType];
+            _receiptText = result.ReturnValues[SmartlinkFunctionKeys.ReceiptData];
             // This reads the same "POSReferenceID" key as PosReferenceID below, so IbisTxnRef and
             // PosReferenceID always hold the same string. Changing the key here separates the two
             // properties.
-            _ibisTxnRef = result.ReturnValues["POSReferenceID"];
-            _amountTotal = result.ReturnValues["Amount.Total"];
-            _amountCash = result.ReturnValues["Amount.Cash"];
-            _posreferenceID = result.ReturnValues["POSReferenceID"];
+            _ibisTxnRef = result.ReturnValues[SmartlinkFunctionKeys.POSReferenceID];
+            _amountTotal = result.ReturnValues[SmartlinkFunctionKeys.TotalAmount];
+            _amountCash = result.ReturnValues[SmartlinkFunctionKeys.CashAmount];
+            _posreferenceID = result.ReturnValues[SmartlinkFunctionKeys.POSReferenceID];
         }
 
         /// <summary>

@@ -224,7 +224,7 @@ namespace WelraRix.Eftpos.Smartpay
             var nvps = new NameValueCollection();
 
             nvps.Add(SmartlinkFunctionKeys.ETSLPosVersion, VersionInfo);
-            nvps.Add(SmartlinkFunctionKeys.ConsoleMode, "NORMAL");
+            nvps.Add(SmartlinkFunctionKeys.ConsoleMode, SmartlinkFunctions.ConsoleModeNormal);
             string terminalName = Settings.TillName;
             string posLabel = "Ibis - " + Settings.TillName;
 
@@ -299,26 +299,26 @@ namespace WelraRix.Eftpos.Smartpay
             switch (_EftposAction.ActionToDo)
             {
                 case Base.EftposAction.eAction.SettlementCutoff:
-                    nvps.Add(SmartlinkFunctionKeys.Function, "Acquirer.Settlement.Cutover");
+                    nvps.Add(SmartlinkFunctionKeys.Function, SmartlinkFunctions.AcquirerSettlementCutover);
                     break;
                 case Base.EftposAction.eAction.TxStatusInquiry:
-                    nvps.Add(SmartlinkFunctionKeys.Function, "Acquirer.Settlement.Inquiry");
+                    nvps.Add(SmartlinkFunctionKeys.Function, SmartlinkFunctions.AcquirerSettlementInquiry);
                     break;
                 case Base.EftposAction.eAction.SelectAcquirer:
-                    nvps.Add(SmartlinkFunctionKeys.Function, "Acquirer.Select");
+                    nvps.Add(SmartlinkFunctionKeys.Function, SmartlinkFunctions.AcquirerSelect);
                     break;
                 case Base.EftposAction.eAction.SelectTerminal:
-                    nvps.Add(SmartlinkFunctionKeys.Function, "Terminal.Select");
+                    nvps.Add(SmartlinkFunctionKeys.Function, SmartlinkFunctions.TerminalSelect);
                     break;
                 case Base.EftposAction.eAction.ReprintReceipt:
-                    nvps.Add(SmartlinkFunctionKeys.Function, "Journal.ReprintReceipt");
+                    nvps.Add(SmartlinkFunctionKeys.Function, SmartlinkFunctions.JournalReprintReceipt);
                     break;
                 case Base.EftposAction.eAction.Logon:
                     //Acquirer Logon
-                    nvps.Add(SmartlinkFunctionKeys.Function, "Acquirer.Logon");
+                    nvps.Add(SmartlinkFunctionKeys.Function, SmartlinkFunctions.AcquirerLogon);
                     break;
                 case Base.EftposAction.eAction.UploadOfflineTransactions:
-                    nvps.Add(SmartlinkFunctionKeys.Function, "Acquirer.UploadOfflineTxs");
+                    nvps.Add(SmartlinkFunctionKeys.Function, SmartlinkFunctions.AcquirerUploadOfflineTxs);
                     break;
             }
             // If the request could not be sent, no callback will come, so the dialog is closed
@@ -338,7 +338,7 @@ namespace WelraRix.Eftpos.Smartpay
         {
             NameValueCollection nvps = new NameValueCollection();
 
-            nvps.Add(SmartlinkFunctionKeys.Function, "Journal.ReprintReceipt");
+            nvps.Add(SmartlinkFunctionKeys.Function, SmartlinkFunctions.JournalReprintReceipt);
             ExecuteSmartlinkFunction(nvps, DuplicateReceipt_Callback);
         }
 
@@ -372,7 +372,7 @@ namespace WelraRix.Eftpos.Smartpay
                 case Base.EftposAction.eAction.CashoutOnEftpos:
                     cashout = _EftposAction.AmountCashout;
 
-                    nvps[SmartlinkFunctionKeys.Function] = "Card.CashAdvance";
+                    nvps[SmartlinkFunctionKeys.Function] = SmartlinkFunctions.CardCashAdvance;
                     // Cash is sent in cents and truncated, so 20.00 becomes "2000".
                     nvps[SmartlinkFunctionKeys.CashAmount] = Convert.ToString((int)(cashout * 100));
                     break;
@@ -383,12 +383,12 @@ namespace WelraRix.Eftpos.Smartpay
                     // purchase plus cash.
                     if (cashout > 0)
                     {
-                        nvps[SmartlinkFunctionKeys.Function] = "Card.PurchasePlusCash";
+                        nvps[SmartlinkFunctionKeys.Function] = SmartlinkFunctions.CardPurchasePlusCash;
                         nvps[SmartlinkFunctionKeys.CashAmount] = Convert.ToString((int)(cashout * 100));
                     }
                     else
                     {
-                        nvps[SmartlinkFunctionKeys.Function] = "Card.Purchase";
+                        nvps[SmartlinkFunctionKeys.Function] = SmartlinkFunctions.CardPurchase;
                     }
                     break;
                 case Base.EftposAction.eAction.CashoutAndPurchase:
@@ -396,7 +396,7 @@ namespace WelraRix.Eftpos.Smartpay
                     // total. The result path reverses this: a total of "1500" on Card.Refund
                     // becomes AmountPayment -15.00.
                     payment = -_EftposAction.AmountPayment;
-                    nvps[SmartlinkFunctionKeys.Function] = "Card.Refund";
+                    nvps[SmartlinkFunctionKeys.Function] = SmartlinkFunctions.CardRefund;
                     if (cashout != 0)
                     {
                         throw new Exception("Amount cashOut must be $0");
@@ -447,7 +447,7 @@ namespace WelraRix.Eftpos.Smartpay
             LoadLastTransaction();
             var nvps = new NameValueCollection();
 
-            nvps.Add(SmartlinkFunctionKeys.Function, "Journal.GetTransResult");
+            nvps.Add(SmartlinkFunctionKeys.Function, SmartlinkFunctions.JournalGetTransResult);
 
             if (!ExecuteSmartlinkFunction(nvps, ExecuteRecovery_Callback))
             {
@@ -693,8 +693,8 @@ namespace WelraRix.Eftpos.Smartpay
             }
             switch (resultValue)
             {
-                case "OK-ACCEPTED":
-                case "OK":
+                case SmartlinkFunctions.ResultOkAccepted:
+                case SmartlinkFunctions.ResultOk:
                     //The transaction was authorised and no further action is required.
                     bool resultsOK = true;
                     if (checkTransactionID)
@@ -721,7 +721,7 @@ namespace WelraRix.Eftpos.Smartpay
                             decimal cash = Convert.ToDecimal(values.AmountCash) / 100;
                             // Refunds carry no cash part, so the whole total is the (negative)
                             // payment.
-                            if (values.Function == "Card.Refund")
+                            if (values.Function == SmartlinkFunctions.CardRefund)
                             {
                                 _EftposAction.AmountPayment = -total;
                             }
@@ -741,33 +741,33 @@ namespace WelraRix.Eftpos.Smartpay
 
                     break;
 
-                case "CANCELLED":
+                case SmartlinkFunctions.ResultCancelled:
                     LogAdd("The transaction was cancelled before it was completed.", true);
                     _EftposAction.EftposStatus = Base.EftposAction.eStatus.Failed;
                     _EftposAction.InTransaction = false;
                     break;
 
-                case "OK-DECLINED":
+                case SmartlinkFunctions.ResultOkDeclined:
                     LogAdd("The card was declined by the EFTPOS provider.", true);
                     _EftposAction.EftposStatus = Base.EftposAction.eStatus.Failed;
                     _EftposAction.InTransaction = false;
                     break;
 
-                case "OK-UNAVAILABLE":
+                case SmartlinkFunctions.ResultOkUnavailable:
                     LogAdd("There was a problem with the up-stream EFTPOS and the transaction could not be made.", true);
                     LogAdd(string.Format("Failed: {0}|{1}", resultValue, values.AdditionalResultText), true);
                     _EftposAction.EftposStatus = Base.EftposAction.eStatus.Failed;
                     _EftposAction.InTransaction = false;
                     break;
 
-                case "FAILED":
+                case SmartlinkFunctions.ResultFailed:
                     LogAdd("The Transaction failed.", true);
                     LogAdd(string.Format("Failed: {0}|{1}", resultValue, values.AdditionalResultText), true);
                     _EftposAction.EftposStatus = Base.EftposAction.eStatus.Failed;
                     _EftposAction.InTransaction = false;
                     break;
 
-                case "FAILED-INTERFACE":
+                case SmartlinkFunctions.ResultFailedInterface:
                     LogAdd("There was a problem with the Smartlink interface and the transaction failed., true", false);
                     LogAdd(string.Format("Failed: {0}|{1}", resultValue, values.AdditionalResultText), true);
                     _EftposAction.EftposStatus = Base.EftposAction.eStatus.Failed;
