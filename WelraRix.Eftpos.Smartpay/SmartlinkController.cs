@@ -180,7 +180,7 @@ namespace WelraRix.Eftpos.Smartpay
             // unresolved until a result arrives.
             _EftposAction.EftposStatus = Base.EftposAction.eStatus.InProgress;
             _RecoverTransactionForm = new Base.RecoverTransactionForm(this, _EftposAction, false);
-            DialogResult dr = _RecoverTransactionForm.ShowDialog();
+            _RecoverTransactionForm.ShowDialog();
             _RecoverTransactionForm.Dispose();
             _RecoverTransactionForm = null;
         }
@@ -189,7 +189,7 @@ namespace WelraRix.Eftpos.Smartpay
         {
             get
             {
-                return "IBIS-SL-" + (Assembly.GetExecutingAssembly().GetName().Version.ToString());
+                return "IBIS-SL-" + Assembly.GetExecutingAssembly().GetName().Version.ToString();
             }
         }
 
@@ -728,7 +728,7 @@ namespace WelraRix.Eftpos.Smartpay
                             else
                             {
                                 _EftposAction.AmountCashout = cash;
-                                _EftposAction.AmountPayment = (total) - cash;
+                                _EftposAction.AmountPayment = total - cash;
                             }
                         }
                         _EftposAction.CardType = values.CardType;
