@@ -152,7 +152,7 @@ namespace WelraRix.RFIDCheckin
 
         #region Read functions
 
-        /*Gen1: to read 
+        /* To read 
                        1)need to connect to the tag 
                        2)need to be able to read the NDef message
         */
@@ -175,7 +175,7 @@ namespace WelraRix.RFIDCheckin
                     if (message.NdefRecords.Any())
                     {
                         //value is in the first record
-                        var record = ((NdefMimeRecord)message.NdefRecords[0]);
+                        var record = (NdefMimeRecord)message.NdefRecords[0];
                         var payload = record.Payload;
                         // UTF-8 matches the encoding WriteData uses, so names keep any non-ASCII
                         // characters.
@@ -262,15 +262,15 @@ namespace WelraRix.RFIDCheckin
                     this.ReaderMode == RFIDReaderMode.ReadTagOnly)
                 {
                     var objError = "";
-                    var readData2 = ConvertJsonToCheckinObject(readData, out objError);
-                    if (readData2 == null)
+                    var readCheckin = ConvertJsonToCheckinObject(readData, out objError);
+                    if (readCheckin == null)
                     {
                         WriteLogToFile(string.Format("In CheckReadData.readdata is null. Errors:{0}", objError));
                         errMsg = string.Format("An unexpected error was found reading the tag: {0}", objError);
                     }
                     else
                     {
-                        readObject = readData2;
+                        readObject = readCheckin;
                         checkOK = true;
                     }
                 }
