@@ -266,12 +266,12 @@ namespace WelraRix.Eftpos.EftposNZ
                     {
                         // Refunds keep the sign convention shown in ExecutePurchaseRefund.
                         // Cash-out is left as it was for them.
-                        _EftposAction.AmountPayment = -Convert.ToDecimal(EFTPOSCtrlForm.EFTPOSCtrl.AmtPurchase);
+                        _EftposAction.AmountPayment = -EFTPOSCtrlForm.EFTPOSCtrl.AmtPurchase;
                     }
                     else
                     {
-                        _EftposAction.AmountPayment = Convert.ToDecimal(EFTPOSCtrlForm.EFTPOSCtrl.AmtPurchase);
-                        _EftposAction.AmountCashout = Convert.ToDecimal(EFTPOSCtrlForm.EFTPOSCtrl.AmtCash);
+                        _EftposAction.AmountPayment = EFTPOSCtrlForm.EFTPOSCtrl.AmtPurchase;
+                        _EftposAction.AmountCashout = EFTPOSCtrlForm.EFTPOSCtrl.AmtCash;
                     }
                     _EftposAction.CardType = EFTPOSCtrlForm.EFTPOSCtrl.CardType;
                     _EftposAction.ProviderTxnRef = EFTPOSCtrlForm.EFTPOSCtrl.TxnRef.Trim();
@@ -292,7 +292,7 @@ namespace WelraRix.Eftpos.EftposNZ
             }
             catch (Exception ex)
             {
-                // A conversion failure is shown to the user, but the code still falls through to
+                // A failure here is shown to the user, but the code still falls through to
                 // save and close the form, so the dialog never hangs.
                 MessageBox.Show(ex.Message);
             }
